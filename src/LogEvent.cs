@@ -2,6 +2,16 @@ using System;
 
 namespace LuciaWindowsApplication
 {
+    public enum LogEventType
+    {
+        Debug,
+        Info,
+        Warning,
+        Error
+    }
+
+    public delegate void LogEventHandler(object sender, LogEventArgs e);
+
     public class LogEventArgs : EventArgs
     {
         public LogEventType Type { get; set; }
