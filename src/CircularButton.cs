@@ -10,10 +10,12 @@ namespace LuciaWindowsApplication
         {
             // The region is rebuilt on every paint, so the circle follows the control's current
             // size. Clicks outside the ellipse do not reach the button.
-            GraphicsPath buttonPath = new GraphicsPath();
-            Rectangle newRectangle = new Rectangle(0, 0, this.ClientSize.Width, this.ClientSize.Height);
-            buttonPath.AddEllipse(newRectangle);
-            this.Region = new Region(buttonPath);
+            using (GraphicsPath buttonPath = new GraphicsPath())
+            {
+                Rectangle newRectangle = new Rectangle(0, 0, this.ClientSize.Width, this.ClientSize.Height);
+                buttonPath.AddEllipse(newRectangle);
+                this.Region = new Region(buttonPath);
+            }
             base.OnPaint(pevent);
         }
     }
