@@ -117,7 +117,6 @@ namespace LuciaWindowsApplication
                 using (SQLiteDataReader reader = cmd.ExecuteReader())
                     if (reader.Read())
                     {
-                        int id = reader.GetInt32(0);
                         hasRecord = true;
                     }
             }
